@@ -77,7 +77,7 @@ namespace PocketCloudAgent
         /// <returns>아이콘</returns>
         private Icon GetFileIcon(string name, IconSize size, bool linkOverlay)
         {
-            ShellHelper.SHFILEINFO shfi = new ShellHelper.SHFILEINFO();
+            SHFILEINFO shfi = new SHFILEINFO();
 
             // SHGFI_USEFILEATTRIBUTES makes the shell pick the icon from the name and
             // FILE_ATTRIBUTE_NORMAL alone, so the file need not exist on disk.
@@ -114,7 +114,7 @@ namespace PocketCloudAgent
                 if (IconSize.Small == size) flags += ShellHelper.SHGFI_SMALLICON;
                 else flags += ShellHelper.SHGFI_LARGEICON;
 
-                ShellHelper.SHFILEINFO shellInfo = new ShellHelper.SHFILEINFO();
+                SHFILEINFO shellInfo = new SHFILEINFO();
                 ShellHelper.SHGetFileInfo(name, 0, ref shellInfo, (uint)Marshal.SizeOf(shellInfo), flags);
 
                 Icon icon = Icon.FromHandle(shellInfo.hIcon);

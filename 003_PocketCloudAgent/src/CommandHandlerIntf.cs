@@ -1,0 +1,9 @@
+using System;
+
+namespace PocketCloudAgent
+{
+    public interface CommandHandlerIntf
+    {
+        int CommandHandler(String addr, byte[] data, int length);
+    }
+}
