@@ -23,7 +23,6 @@ echo "talk server on 127.0.0.1:$PORT"
 python3 "$HERE/talkserver.py" "$PORT" &
 TALK=$!
 trap 'kill $TALK' EXIT
-export MONO_IOMAP=all
 mono-service --no-daemon -l:"$DIR/PocketCloudService.lock" -d:"$DIR" "$EXE" &
 SERVICE=$!
 trap 'kill -TERM $SERVICE; wait $SERVICE' TERM INT

@@ -65,12 +65,13 @@ namespace PocketCloudAgent
             try
             {
                 String uri = context.Request.Url.AbsolutePath;
-                if (uri.EndsWith(".mp4"))
+                bool get = context.Request.HttpMethod == "GET";
+                if (get && uri.EndsWith(".mp4"))
                 {
                     seekDelegate(uri);
                 }
                 String file = Path.Combine(rootPath, Uri.UnescapeDataString(uri).TrimStart('/'));
-                if (context.Request.HttpMethod == "GET" && File.Exists(file))
+                if (get && File.Exists(file))
                 {
                     byte[] body = File.ReadAllBytes(file);
                     context.Response.ContentType = uri.EndsWith(".mp4") ? "video/mp4" : "application/octet-stream";
