@@ -205,6 +205,18 @@ static int connect_server(void)
     return fd;
 }
 
+/* Sends "<head> <Base64 of data>". */
+static int send_payload(const char *head, const unsigned char *data, int length)
+{
+    char *payload = base64_encode(data, length);
+    char *line = malloc(strlen(head) + strlen(payload) + 2);
+    sprintf(line, "%s %s", head, payload);
+    int result = send_line(line);
+    free(line);
+    free(payload);
+    return result;
+}
+
 int aether_init(const char *host, int port)
 {
     snprintf(server, sizeof server, "%s", host);
@@ -249,12 +261,10 @@ int aether_initialize(const char *username, const char *password, const char *re
 
 int aether_sendmessage(int instance, const char *jid, const char *data, int length)
 {
-    char *payload = base64_encode((const unsigned char *)data, length);
-    char *line = malloc(strlen(jid) + strlen(payload) + 8);
-    sprintf(line, "MSG %s %s", jid, payload);
-    int result = send_line(line);
-    free(line);
-    free(payload);
+    char *head = malloc(strlen(jid) + 5);
+    sprintf(head, "MSG %s", jid);
+    int result = send_payload(head, (const unsigned char *)data, length);
+    free(head);
     return result;
 }
 
@@ -270,15 +280,11 @@ int aether_connect(int instance, const char *jid, int *connid, int id, const cha
 
 int aether_send(int instance, int connid, const unsigned char *data, int length)
 {
+    char head[32];
     if (!is_open(connid))
         return -1;
-    char *payload = base64_encode(data, length);
-    char *line = malloc(strlen(payload) + 24);
-    sprintf(line, "DATA %d %s", connid, payload);
-    int result = send_line(line);
-    free(line);
-    free(payload);
-    return result;
+    snprintf(head, sizeof head, "DATA %d", connid);
+    return send_payload(head, data, length);
 }
 
 int aether_disconnect(int instance, int connid)
