@@ -236,7 +236,12 @@ int aether_destroy(int instance, int timeout)
     if (!pthread_equal(reader, pthread_self()))
         pthread_join(reader, NULL);
     close(fd);
-    memset(open_connections, 0, sizeof open_connections);
+    for (int connid = 0; connid < MAX_CONNECTIONS; connid++) {
+        if (is_open(connid)) {
+            set_open(connid, 0);
+            connproc(0, 2, connid, 0, "", "");
+        }
+    }
     return 0;
 }
 

@@ -25,8 +25,8 @@ namespace PocketCloudAgent.Tests
             }
             TcpListener app = new TcpListener(IPAddress.Loopback, 0);
             app.Start();
-            File.WriteAllText(Path.Combine(dir, "PocketCloudConfig.xml"),
-                "<ConfigClass><NotifyPort>" + ((IPEndPoint)app.LocalEndpoint).Port + "</NotifyPort></ConfigClass>");
+            int notifyPort = ((IPEndPoint)app.LocalEndpoint).Port;
+            File.WriteAllText(Path.Combine(dir, "PocketCloudConfig.xml"), "<ConfigClass><NotifyPort>" + notifyPort + "</NotifyPort></ConfigClass>");
             int[] webPorts = Enumerable.Range(27000, 40).Where(Utility.TestPortIsListening).ToArray();
 
             Process script = Process.Start(new ProcessStartInfo("bash", Path.Combine(ServiceFixture.Root, "stubs", "start.sh") + " " + dir + "/PocketCloudAgent.exe")
@@ -45,13 +45,24 @@ namespace PocketCloudAgent.Tests
                     .Select(port => StatusLine(port)).FirstOrDefault());
                 Assert.StartsWith("HTTP/1.1 404", web);
 
-                Process.Start("kill", "-TERM " + script.Id).WaitForExit();
-                Assert.Equal("4101", ServiceFixture.WaitFor(() => Notification(app) == "4101" ? "4101" : null));
-                Assert.True(script.WaitForExit(30000));
+                Assert.Equal("0", ServiceFixture.Result(ServiceFixture.Command(controlPort, "<CommandId>1</CommandId><Username>u@x</Username><Password>pw</Password>")));
+                using (Remote remote = new Remote(Int32.Parse(config.SelectSingleNode("/ConfigClass/TalkPort").InnerText), "u@x"))
+                {
+                    app.Stop();
+                    remote.Send("OPEN " + Remote.PC + " 7 WYSEB key");
+                    remote.SendFrame(7, "{\"command\":\"list\",\"path\":\"\"}");
+                    Assert.Equal(0, (int)remote.ReadFrame(7)["result"]);
+                    app = new TcpListener(IPAddress.Loopback, notifyPort);
+                    app.Start();
+
+                    Process.Start("kill", "-TERM " + script.Id).WaitForExit();
+                    Assert.Equal("4101", ServiceFixture.WaitFor(() => Notification(app) == "4101" ? "4101" : null));
+                    Assert.True(script.WaitForExit(30000));
+                }
             }
             finally
             {
-                if (!script.HasExited) Process.Start("pkill", "-f " + dir).WaitForExit();
+                if (!script.HasExited) Process.Start("pkill", "-KILL -f \"mono-service.exe -l:" + dir + "\"").WaitForExit();
                 app.Stop();
             }
         }
