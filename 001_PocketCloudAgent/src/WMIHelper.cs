@@ -43,14 +43,16 @@ namespace PocketCloudAgent
 				ManagementScope ms = new System.Management.ManagementScope(configKey, co);
 				ObjectGetOptions getOptions = new ObjectGetOptions();
 
-				ManagementClass mc = new ManagementClass(ms, configKey, getOptions);
-				// Binds the class; a missing class or namespace throws here and the method returns
-				// null.
-				mc.Get();
+				using (ManagementClass mc = new ManagementClass(ms, configKey, getOptions))
+				{
+					// Binds the class; a missing class or namespace throws here and the method returns
+					// null.
+					mc.Get();
 
-				ManagementObjectCollection retValCollection = mc.GetInstances();
+					ManagementObjectCollection retValCollection = mc.GetInstances();
 
-				return retValCollection;
+					return retValCollection;
+				}
 			}
 			catch (Exception ex)
 			{
@@ -81,12 +83,14 @@ namespace PocketCloudAgent
 				ManagementScope ms = new System.Management.ManagementScope(configKey, co);
 				ObjectGetOptions getOptions = new ObjectGetOptions();
 
-				ManagementClass mc = new ManagementClass(ms, configKey, getOptions);
-				mc.Get();
+				using (ManagementClass mc = new ManagementClass(ms, configKey, getOptions))
+				{
+					mc.Get();
 
-				ManagementObjectCollection retValCollection = mc.GetInstances();
+					ManagementObjectCollection retValCollection = mc.GetInstances();
 
-				return retValCollection;
+					return retValCollection;
+				}
 			}
 			catch (Exception ex)
 			{
@@ -100,10 +104,9 @@ namespace PocketCloudAgent
 		{
 			try
 			{
-				ManagementObjectCollection retValCollection = GetTSManagementObjects("Win32_TerminalServiceSetting");
-
 				// A null collection makes this loop throw, which lands in the catch and returns
 				// -1.
+				using (ManagementObjectCollection retValCollection = GetTSManagementObjects("Win32_TerminalServiceSetting"))
 				foreach (ManagementObject mObj in retValCollection)
 				{
 					mObj.InvokeMethod(methodname, values);
@@ -126,8 +129,7 @@ namespace PocketCloudAgent
 		public static Object ReadWMIValue(string classname, String paramname) {
 			try
 			{
-				ManagementObjectCollection retValCollection = GetTSManagementObjects(classname);
-
+				using (ManagementObjectCollection retValCollection = GetTSManagementObjects(classname))
 				foreach (ManagementObject mObj in retValCollection)
 				{
 					foreach(PropertyData prop in mObj.Properties)
@@ -152,8 +154,7 @@ namespace PocketCloudAgent
 		{
 			try
 			{
-				ManagementObjectCollection retValCollection = GetTSManagementObjects("Win32_TSClientSetting");
-
+				using (ManagementObjectCollection retValCollection = GetTSManagementObjects("Win32_TSClientSetting"))
 				foreach (ManagementObject mObj in retValCollection)
 				{
 				   // Only the RDP-Tcp listener's row is read; other terminals are skipped.
@@ -177,8 +178,7 @@ namespace PocketCloudAgent
 		{
 			try
 			{
-				ManagementObjectCollection retValCollection = GetWin32ManagementObjects("Win32_GroupUser");
-
+				using (ManagementObjectCollection retValCollection = GetWin32ManagementObjects("Win32_GroupUser"))
 				foreach (ManagementObject mObj in retValCollection)
 				{ 
 					ManagementPath pathName = new ManagementPath(mObj["PartComponent"].ToString());
@@ -190,8 +190,7 @@ namespace PocketCloudAgent
 						// second comma part yields N once quotes become spaces and are trimmed.
 						string userName = keyVal[1].Substring(keyVal[1].IndexOf("=") + 1).Replace('"', ' ').Trim();
 
-						// Substring match, so "bob" also matches an account named "bobby".
-						if (userName.Contains(username))
+						if (userName.Equals(username))
 						{
 							ManagementPath pathGroupName = new ManagementPath(mObj["GroupComponent"].ToString());
 
