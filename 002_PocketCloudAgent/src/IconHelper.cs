@@ -245,6 +245,8 @@ namespace PocketCloudAgent
             Bitmap bm2 = new Bitmap(tagetBitmap.bmWidth, tagetBitmap.bmHeight, PixelFormat.Format32bppArgb);
             Graphics g = Graphics.FromImage(bm2);
             g.DrawImage(bitmap, 0, 0);
+            g.Dispose();
+            bitmap.Dispose();
 
             // 핸들 비트맵을 삭제함
             BitmapIntf.DeleteObject(nativehbitmap);
@@ -266,11 +268,11 @@ namespace PocketCloudAgent
         /// <returns>아이콘 인덱스</returns>
         public int GetFileIconIndex(string filepath)
         {
-            // The native path needs a minor version of at least 1 within major 6 or above. Version
-            // 6.0 and earlier use the shell-icon path.
+            // The native path needs version 6.1 (Windows 7) or later. Version 6.0 and earlier use
+            // the shell-icon path.
             if (Environment.OSVersion.Version.Major >= 6)
             {
-                if (Environment.OSVersion.Version.Minor >= 1)
+                if (Environment.OSVersion.Version.Major > 6 || Environment.OSVersion.Version.Minor >= 1)
                 {
                     return GetFileIconIndexFromWin7(filepath);
                 }
@@ -307,6 +309,7 @@ namespace PocketCloudAgent
 
                 // 이미지 액체 비트맵으로 변환
                 Bitmap bitmap = fileIcon.ToBitmap();
+                fileIcon.Dispose();
 
                 // 해쉬 테이블에 저장
                 return StoreIconToHashTable(bitmap, false);
@@ -349,6 +352,7 @@ namespace PocketCloudAgent
             {
                 //동일한 Image가 이미 Hash 테이블에 존재할 경우
                 //일치하는 Image를 재활용한다.
+                bitmap.Dispose();
                 return key;
             }
 
@@ -470,6 +474,7 @@ namespace PocketCloudAgent
                     gd.InterpolationMode  = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     gd.SmoothingMode      = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                     gd.DrawImage(pBitmap, 0, 0, width, height);
+                    gd.Dispose();
                 }
                 else
                 {
@@ -495,6 +500,10 @@ namespace PocketCloudAgent
 
                 // 아이콘 반환
                 byte[] body = stream.ToArray();
+                if (resizedBitmap != pBitmap)
+                {
+                    resizedBitmap.Dispose();
+                }
                 return body;
             }
             catch (Exception) { }

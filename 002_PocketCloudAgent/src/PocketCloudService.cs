@@ -422,6 +422,7 @@ namespace PocketCloudAgent
 				g_LoginTimeout = Int32.Parse(LoginTimeout);
 				AetherInterface.LogMessage("LoginTimeout=" + g_LoginTimeout);
                 
+                InitWebServer();
                 CreateXmppVirtualChannel();
 
 				AetherInterface.LogMessage("ServiceThreadHandler : Initializing aether");
@@ -438,7 +439,6 @@ namespace PocketCloudAgent
                 {
                     DoAetherLogin();
                 }
-                InitWebServer();
 			} catch (System.Exception e) {
 				AetherInterface.LogMessage("ServiceThreadHandler : " + e.Message);
 			}	
@@ -501,6 +501,7 @@ namespace PocketCloudAgent
                             {
                                 break;
                             }
+                            wysebCommandHandler = null;
                         }
                     }
                     catch { }
@@ -562,6 +563,7 @@ namespace PocketCloudAgent
                 AetherInterface.LogMessage("AppVirtualChannelSetupThread : Waiting for connection from application");
 
                 NetworkStream appstream = theServAppCommObj.AcceptConnection();
+                theServAppCommObj.StopComm();
         
                 AetherInterface.LogMessage("AppVirtualChannelSetupThread : Conenction accepted, creating channel object");
                 ApplicationStreamHandler appHandler = new ApplicationStreamHandler(appstream,  SwitchServiceCommandHandler);
@@ -994,7 +996,8 @@ namespace PocketCloudAgent
 					try
 					{
 						int debugEnable = Int32.Parse(clientdebug);
-						Utility.SetDWORDToRegistry(Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugEnable", debugEnable);
+						commandStatus = Utility.SetDWORDToRegistry(Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugEnable", debugEnable) == 0 ?
+							(int)StatusCode.STATUS_SUCCESS : (int)StatusCode.STATUS_FAILED;
 						if ( debugEnable > 0 )
 						{
 							if (TalnerelDebug.InitDebug(CommandInfo.AppType.APPTYPE_SERVICE) > 0)
@@ -1005,8 +1008,7 @@ namespace PocketCloudAgent
 							TalnerelDebug.StopDebug();
 							AetherInterface.aether_setdebugcallback(0, null);
 						}
-					} catch {}
-					commandStatus = (int)StatusCode.STATUS_SUCCESS;
+					} catch { commandStatus = (int)StatusCode.STATUS_FAILED; }
 				}
 
 				if (commandId.Equals(((int)CommandInfo.CMD.CMD_SET_VNC_PORT).ToString())) {
@@ -1112,6 +1114,9 @@ namespace PocketCloudAgent
 				g_ConnectionEvent.WaitOne(20000, false);
 				if (g_ConnectStatus != 0) {
 					Utility.LogMessage("PeerThread: aether_connect() failed.");
+					client.Close();
+					server.Stop();
+					g_bPingRunning = false;
 					return;
 				}
 				Utility.LogMessage("PeerThread: aether_connect() success.");

@@ -107,10 +107,15 @@ namespace PocketCloudAgent.Tests
                 Assert.EndsWith("/file00.mp4", url);
 
                 remote.Send("OPEN " + Remote.PC + " 44 VIDBST -");
+                String web = Utility.GetWebServerRootPath(CommandInfo.AppType.APPTYPE_SERVICE);
+                Assert.StartsWith("HTTP/1.1 404", Get(remote, 44, "/otherstream/file01.mp4")[0]);
+                Assert.False(File.Exists(Path.Combine(web, url.Split('/')[1], "file01.mp4")));
                 String[] response = Get(remote, 44, url.Replace("file00", "file01"));
                 Assert.StartsWith("HTTP/1.1 200", response[0]);
                 Assert.Contains("ftyp", response[1]);
                 Assert.StartsWith("HTTP/1.1 404", Get(remote, 44, url.Replace("file00", "missing"))[0]);
+                String xmppUrl = (String)remote.Request(new JsonData { ["command"] = "video", ["path"] = clip }.ToJson())["url"];
+                Assert.StartsWith("HTTP/1.1 200", Get(remote, 44, xmppUrl)[0]);
                 remote.Send("CLOSE 44");
                 remote.Send("CLOSE 43");
             }
