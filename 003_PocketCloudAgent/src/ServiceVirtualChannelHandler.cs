@@ -96,9 +96,8 @@ namespace PocketCloudAgent
             catch { }
             DestroyCommandHandler();
 
-            // This assumes InitializeConnection started the thread; if it failed before the thread
-            // was created, recvthread is null here.
-            if (recvthread.IsAlive)
+            // recvthread is null when InitializeConnection failed before the thread was created.
+            if (recvthread != null && recvthread.IsAlive)
             {
                 Utility.KillThread(recvthread);
             }
@@ -146,8 +145,8 @@ namespace PocketCloudAgent
         }
 
         /// <summary>
-        /// Loops until the flag is cleared or an I/O or unexpected error occurs; an
-        /// ArgumentException only skips to the next message.
+        /// Loops until the flag is cleared or an I/O or unexpected error occurs (the end of the
+        /// stream counts as an I/O error); an ArgumentException only skips to the next message.
         /// </summary>
         private void ReceiveServiceDataThread(Object parameter)
         {
@@ -165,6 +164,7 @@ namespace PocketCloudAgent
                     do
                     {
                         actualRead = commStream.Read(receiveLengthBuffer, requestTotalRead, (LENGTH_BUFFER_SIZE - requestTotalRead));
+                        if (actualRead == 0) { throw new System.IO.IOException("Connection closed by the service"); }
                         requestTotalRead += actualRead;
                     } while (requestTotalRead < LENGTH_BUFFER_SIZE);
 
@@ -185,7 +185,9 @@ namespace PocketCloudAgent
                         while (actualRead < responseLength)
                         {
                             int remainingLength = ((responseLength - actualRead) > MAX_BUFER_LENGTH ? MAX_BUFER_LENGTH : (responseLength - actualRead));
-                            actualRead += commStream.Read(receiveDataBuffer, MIN, remainingLength);
+                            int drained = commStream.Read(receiveDataBuffer, MIN, remainingLength);
+                            if (drained == 0) { throw new System.IO.IOException("Connection closed by the service"); }
+                            actualRead += drained;
                         }
                         continue;
                     }
@@ -198,6 +200,7 @@ namespace PocketCloudAgent
                         do
                         {
                             actualRead = commStream.Read(receiveDataBuffer, requestTotalRead, (responseLength - requestTotalRead));
+                            if (actualRead == 0) { throw new System.IO.IOException("Connection closed by the service"); }
                             requestTotalRead += actualRead;
                         } while (requestTotalRead < responseLength);
                     }
@@ -241,10 +244,13 @@ namespace PocketCloudAgent
         {
             try
             {
-                if (xmppChannel != null)
+                lock (this)
                 {
-                    xmppChannel.DestroyServer();
-                    xmppChannel = null;
+                    if (xmppChannel != null)
+                    {
+                        xmppChannel.DestroyServer();
+                        xmppChannel = null;
+                    }
                 }
             }
             catch { }

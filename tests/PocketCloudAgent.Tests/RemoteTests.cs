@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using LitJson;
 using PocketCloudAgent;
 using Xunit;
@@ -183,6 +185,38 @@ namespace PocketCloudAgent.Tests
                 Assert.Equal(appIcon, ServiceFixture.WaitFor(() => icon() == appIcon ? appIcon : 0, 15000));
                 app.DestroyConnection();
                 Assert.Equal(serviceIcon, ServiceFixture.WaitFor(() => icon() == serviceIcon ? serviceIcon : 0, 15000));
+            }
+        }
+
+        [Fact]
+        public void AppVirtualChannelEndsWhenTheServiceSideCloses()
+        {
+            IconHelper appIcons = new IconHelper(16, 16);
+            WysebAccessList accessList = PocketCloudService.accessList;
+            ServiceVirtualChannelHandler unconnected = new ServiceVirtualChannelHandler(ref appIcons, ref accessList, "", 0);
+            Assert.Equal(-1, unconnected.InitializeConnection(ServiceFixture.FreePort()));
+            Assert.Equal(0, unconnected.DestroyConnection());
+
+            foreach (byte[] sent in new[] { new byte[0], BitConverter.GetBytes(100).Concat(new byte[10]).ToArray() })
+            {
+                TcpListener serviceSide = new TcpListener(IPAddress.Loopback, 0);
+                serviceSide.Start();
+                ServiceVirtualChannelHandler app = new ServiceVirtualChannelHandler(ref appIcons, ref accessList, "", 0);
+                Assert.Equal(0, app.InitializeConnection(((IPEndPoint)serviceSide.LocalEndpoint).Port));
+                using (TcpClient accepted = serviceSide.AcceptTcpClient())
+                {
+                    accepted.GetStream().Write(sent, 0, sent.Length);
+                }
+                serviceSide.Stop();
+                Thread receiver = (Thread)typeof(ServiceVirtualChannelHandler).GetField("recvthread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
+                try
+                {
+                    Assert.True(receiver.Join(5000));
+                }
+                finally
+                {
+                    app.DestroyConnection();
+                }
             }
         }
     }
