@@ -222,7 +222,7 @@ namespace PocketCloudAgent
                 AetherInterface.NotifyLoginState(AetherInterface.LoginStates.FORCE_LOGOFF);
 
 				AetherInterface.LogMessage("Sending Service Stop notification");
-				AetherInterface.NotifyApplication(4101, "");
+				AetherInterface.NotifyApplication(ServiceAppComm.NOTIFY_SERVICESTOP, "");
 
 				serviceCommObj.StopComm();
 			} catch (System.Exception) { }
@@ -962,7 +962,7 @@ namespace PocketCloudAgent
 					Utility.SetValueToConfigurationFile("StartupType", startup_type);
 					int type = Int32.Parse(startup_type);
 					RemoveApplicationFromStartup();
-					if (type == 1) {
+					if (type == (int)StartupType.Auto) {
 						if (AddApplicationToStartup() != 0) {
 							commandStatus = (int) StatusCode.STATUS_FAILED;
 						}
@@ -1244,7 +1244,7 @@ namespace PocketCloudAgent
             {
                 if (!forceservice)
                 {
-                    NetworkStream stream = AetherInterface.NotifyApplication(4097, vc_name);
+                    NetworkStream stream = AetherInterface.NotifyApplication(ServiceAppComm.NOTIFY_VIRTUAL_CHANNEL, vc_name);
                     if ((stream != null) &&
                         (StartVirtualChannelProxy(conn_id, stream, false) == 0))
                     {
@@ -1265,7 +1265,7 @@ namespace PocketCloudAgent
             {
                 if (!forceservice)
                 {
-                    NetworkStream stream = AetherInterface.NotifyApplication(4097, vc_name);
+                    NetworkStream stream = AetherInterface.NotifyApplication(ServiceAppComm.NOTIFY_VIRTUAL_CHANNEL, vc_name);
                     if ((stream != null) &&
                         (StartVirtualChannelProxy(conn_id, stream, false) == 0))
                     {
