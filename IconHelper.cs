@@ -81,7 +81,7 @@ namespace PocketCloudAgent
 
             // SHGFI_USEFILEATTRIBUTES makes the shell pick the icon from the name and
             // FILE_ATTRIBUTE_NORMAL alone, so the file need not exist on disk.
-            uint flags = (uint)(ShellHelper.SHGFI_ICON | ShellHelper.SHGFI_USEFILEATTRIBUTES);
+            uint flags = ShellHelper.SHGFI_ICON | ShellHelper.SHGFI_USEFILEATTRIBUTES;
 
             // Each SHGFI flag is a separate bit, so adding them works the same as OR.
             if (linkOverlay) flags += ShellHelper.SHGFI_LINKOVERLAY;
@@ -117,8 +117,7 @@ namespace PocketCloudAgent
                 SHFILEINFO shellInfo = new SHFILEINFO();
                 ShellHelper.SHGetFileInfo(name, 0, ref shellInfo, (uint)Marshal.SizeOf(shellInfo), flags);
 
-                Icon icon = Icon.FromHandle(shellInfo.hIcon);
-                icon = (Icon)Icon.FromHandle(shellInfo.hIcon).Clone();
+                Icon icon = (Icon)Icon.FromHandle(shellInfo.hIcon).Clone();
                 User32.DestroyIcon(shellInfo.hIcon);
 
                 return icon;
@@ -482,8 +481,6 @@ namespace PocketCloudAgent
                 }
 
                 // 아이콘 데이터 추출
-                ImageConverter converter = new ImageConverter();
-                converter.ConvertTo(resizedBitmap, typeof(byte[]));
                 MemoryStream stream = new MemoryStream();
 
                 // 파일 타입에 따른 저장 (PNG/JPEG)

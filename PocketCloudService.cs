@@ -14,7 +14,6 @@ using System.Linq;
 
 using System.Collections;
 using System.Collections.Generic;
-using PocketCloudAgent;
 
 using System.Timers;
 using Microsoft.Win32;
@@ -551,7 +550,7 @@ namespace PocketCloudAgent
         /* Call back method for application XMPP connection */
         public static void SetAppHandler(string jid, byte[] data, int datalength)
         {
-            ((Channel)appVirtualChannel).CommandHandler(jid, data, datalength);
+            appVirtualChannel.CommandHandler(jid, data, datalength);
         }
         
         public void AppVirtualChannelSetupThread(Object parameter)
@@ -872,54 +871,54 @@ namespace PocketCloudAgent
 					XmlNodeType nType = textReader.NodeType;
 
 					if (nType == XmlNodeType.Element)/*element node*/ {                  
-						if (textReader.Name.ToString().Equals("CommandId")) {
+						if (textReader.Name.Equals("CommandId")) {
 							textReader.Read();
 							commandId = textReader.Value;
 						}
 				
-						if (textReader.Name.ToString().Equals("Username")) {
+						if (textReader.Name.Equals("Username")) {
 							textReader.Read();
 							username = textReader.Value;
 						}
 				
-						if (textReader.Name.ToString().Equals("Password")) {
+						if (textReader.Name.Equals("Password")) {
 							textReader.Read();
 							password = textReader.Value;
 						}
 
-						if (textReader.Name.ToString().Equals("Buddyname")) {
+						if (textReader.Name.Equals("Buddyname")) {
 							textReader.Read();
 							buddyname = textReader.Value;
 						}
 
-						if (textReader.Name.ToString().Equals("PortNumber")) {
+						if (textReader.Name.Equals("PortNumber")) {
 							textReader.Read();
 							portnumberstr = textReader.Value;
 						}
 
-						if (textReader.Name.ToString().Equals("VCName")) {
+						if (textReader.Name.Equals("VCName")) {
 							textReader.Read();
 							vcname = textReader.Value;
 						}
 
-                        if (textReader.Name.ToString().Equals("StartupType"))
+                        if (textReader.Name.Equals("StartupType"))
                         {
                             textReader.Read();
                             startup_type = textReader.Value;
                         }
 
-                        if (textReader.Name.ToString().Equals("EnableFileBrowser"))
+                        if (textReader.Name.Equals("EnableFileBrowser"))
                         {
                             textReader.Read();
                             file_browser_enable = textReader.Value;
                         }
-						if (textReader.Name.ToString().Equals("folderconfig"))
+						if (textReader.Name.Equals("folderconfig"))
 						{
 							textReader.Read();
 							scandetail = textReader.Value;
 						}
 
-                        if (textReader.Name.ToString().Equals("DebugEnable"))
+                        if (textReader.Name.Equals("DebugEnable"))
                         {
                             textReader.Read();
                             clientdebug = textReader.Value;
@@ -1013,7 +1012,7 @@ namespace PocketCloudAgent
 
 				if (commandId.Equals(((int)CommandInfo.CMD.CMD_SET_VNC_PORT).ToString())) {
 					Utility.LogMessage("Command[Set VNC port]");
-                    Utility.LogMessage("Received command SetVNC port- " + portnumberstr.ToString());
+                    Utility.LogMessage("Received command SetVNC port- " + portnumberstr);
                     Utility.SetValueToConfigurationFile("VncPort", portnumberstr);
                     int VncPort = Int32.Parse(portnumberstr);
                     AetherInterface.aether_setvncport(VncPort);
@@ -1037,8 +1036,8 @@ namespace PocketCloudAgent
 				}
                 
                 if (commandId.Equals(((int)CommandInfo.CMD.CMD_NOTIFY_PORT).ToString())) {
-					AetherInterface.LogMessage("Setting notification port " + portnumberstr.ToString() + " in config file");
-					Utility.SetValueToConfigurationFile("NotifyPort", portnumberstr.ToString());
+					AetherInterface.LogMessage("Setting notification port " + portnumberstr + " in config file");
+					Utility.SetValueToConfigurationFile("NotifyPort", portnumberstr);
 					commandStatus = (int) StatusCode.STATUS_SUCCESS;
 				}
 				if (commandId.Equals(((int)CommandInfo.CMD.CMD_FOLDERSTATE).ToString()))

@@ -172,7 +172,6 @@ namespace PocketCloudAgent
                     // so both ends must run with the same endianness.
                     int responseLength = BitConverter.ToInt32(receiveLengthBuffer, 0);
 
-                    int MIN = 0;
                     // If the service sends more than 65536 bytes (maximum XMPP message size),
                     // just ignore all the data as it might corrupt the next command
                     if (responseLength > MAX_BUFER_LENGTH)
@@ -185,7 +184,7 @@ namespace PocketCloudAgent
                         while (actualRead < responseLength)
                         {
                             int remainingLength = ((responseLength - actualRead) > MAX_BUFER_LENGTH ? MAX_BUFER_LENGTH : (responseLength - actualRead));
-                            int drained = commStream.Read(receiveDataBuffer, MIN, remainingLength);
+                            int drained = commStream.Read(receiveDataBuffer, 0, remainingLength);
                             if (drained == 0) { throw new System.IO.IOException("Connection closed by the service"); }
                             actualRead += drained;
                         }
