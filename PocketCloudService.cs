@@ -332,8 +332,8 @@ namespace PocketCloudAgent
 				} else {
 					AetherInterface.LogMessage("google login: Invalid password length");
 				}
-			} catch (System.Exception z) {
-				AetherInterface.LogMessage("DoAetherLogin: " + z.Source + ";" + z.Message);
+			} catch (System.Exception e) {
+				AetherInterface.LogMessage("DoAetherLogin: " + e.Source + ";" + e.Message);
 			}
 		}
 
@@ -695,10 +695,10 @@ namespace PocketCloudAgent
 
 			ostream.Seek(0, SeekOrigin.Begin);
 		
-			Byte[] z = new Byte[nSize];
-			ostream.Read(z, 0, nSize);
+			Byte[] stateXml = new Byte[nSize];
+			ostream.Read(stateXml, 0, nSize);
 
-			return Encoding.UTF8.GetString(z);
+			return Encoding.UTF8.GetString(stateXml);
 		}
 
         public static int SendResponse(NetworkStream stream, string command_id, int nStatus, string data)
@@ -733,11 +733,11 @@ namespace PocketCloudAgent
 			ostream.Seek(0, SeekOrigin.Begin);
 		
 			try {
-				Byte[] x = new Byte[DEF_CMD_SIZE];
+				Byte[] response = new Byte[DEF_CMD_SIZE];
 				
-				ostream.Read(x, 0, (int)ostream.Length);
+				ostream.Read(response, 0, (int)ostream.Length);
 
-				stream.Write(x, 0, (int)ostream.Length);
+				stream.Write(response, 0, (int)ostream.Length);
 			} catch (System.Exception e) {
 				Utility.LogMessage(e.Source + ";" + e.Message);
 				return ERR_APP_COMM_TERMINATE;
@@ -765,9 +765,9 @@ namespace PocketCloudAgent
 
 				statusCode = (int)StatusCode.STATUS_CHECK_NETWORK;
 
-				Win32api.InternetConnectionState Description = 0;
+				Win32api.InternetConnectionState connectionState = 0;
 
-				if (!Win32api.InternetGetConnectedState(ref Description, 0))
+				if (!Win32api.InternetGetConnectedState(ref connectionState, 0))
 				{
 					return statusCode;
 				}
@@ -1444,8 +1444,8 @@ namespace PocketCloudAgent
 
 		public static void LaunchMstsc()
 		{
-			string boo = (" /v:127.0.0.1:" + 27839);
-			Process.Start("C:\\windows\\system32\\mstsc.exe", boo);
+			string arguments = (" /v:127.0.0.1:" + 27839);
+			Process.Start("C:\\windows\\system32\\mstsc.exe", arguments);
 		}
     }
 }
