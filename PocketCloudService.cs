@@ -839,11 +839,11 @@ namespace PocketCloudAgent
 				String serviceState = "";
 				Byte[] data = new Byte[DEF_XMLDATA_SIZE];
 			
-				int num=0;
+				int bytesRead=0;
 				try {
-					num = stream.Read(data, 0, DEF_XMLDATA_SIZE);
+					bytesRead = stream.Read(data, 0, DEF_XMLDATA_SIZE);
 
-					if (num <= 0) {
+					if (bytesRead <= 0) {
 						AetherInterface.LogMessage("ProcessCommands: Received data with 0 bytes");
 						return ERR_APP_COMM_TERMINATE;
 					}
@@ -1358,18 +1358,18 @@ namespace PocketCloudAgent
             {
                 try
                 {
-                    int num = 0;
+                    int bytesRead = 0;
                     Byte[] data = new Byte[DEF_INPUT_SIZE];
 
                     do
                     {
-                        num = info[connid].stream.Read(data, 0, DEF_INPUT_SIZE);
-                        if ((num > 0) && (AetherInterface.aether_send(0, connid, data, num) != 0))
+                        bytesRead = info[connid].stream.Read(data, 0, DEF_INPUT_SIZE);
+                        if ((bytesRead > 0) && (AetherInterface.aether_send(0, connid, data, bytesRead) != 0))
                         {
                             disconnect = true;
                             break;
                         }
-                    } while (num > 0);
+                    } while (bytesRead > 0);
                 }
                 catch (System.Exception e)
                 {
